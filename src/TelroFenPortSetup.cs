@@ -569,5 +569,11 @@ namespace TelroFen.PortSetup
         internal const int NotInTargetState = 1;
         internal const int Recoverable = 10;
         internal const int Failure = 20;
+
+        // The names that Program, PortManager and PrinterInspector read for the same four values.
+        internal const int Verified = Success;
+        internal const int PrinterNotTargetState = NotInTargetState;
+        internal const int RecoverableFailure = Recoverable;
+        internal const int HardFailure = Failure;
     }
 }
