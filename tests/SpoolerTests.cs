@@ -79,6 +79,7 @@ namespace TelroFen.PortSetup.Tests
                 Assert.Equal(0, run.ExitCode);
                 Assert.Contains("Port \"LPT1:\" is Visible.", run.Output);
                 Assert.Contains("Ports known to the spooler (3, readable: True): LPT1:, COM1:, FILE:.", run.Output);
+                Assert.Contains("Registry: RedMon has no port list at HKLM\\SYSTEM\\CurrentControlSet\\Control\\Print\\Monitors\\Redirected Port\\Ports.", run.Output);
                 Assert.Contains("Registry: the machine-wide port list still lists \"LPT1:\"", run.Output);
                 Assert.Contains("Printer on \"LPT1:\": \"Office Laser\"", run.Output);
                 Assert.Contains("Spooler status: Running.", run.Output);
