@@ -172,25 +172,6 @@ static int spooler_running(void)
     return 0;
 }
 
-/* RedMon's port subkey whose name matches portName ignoring case, copied to found (may be NULL). */
-static int monitor_port(const char *portName, char *found)
-{
-    char path[NAME_SIZE];
-    registry_path(path, MonitorKey, "ports");
-    DIR *dir = opendir(path);
-    if (!dir) { return 0; }
-    struct dirent *entry;
-    int match = 0;
-    while (!match && (entry = readdir(dir)) != NULL)
-    {
-        match = strcmp(entry->d_name, ".") != 0 && strcmp(entry->d_name, "..") != 0 &&
-                strcasecmp(entry->d_name, portName) == 0;
-        if (match && found) { strcpy(found, entry->d_name); }
-    }
-    closedir(dir);
-    return match;
-}
-
 /* Copies the value names of the machine-wide port list (Mono's values.xml) into ports. */
 static int legacy_ports(char ports[][NAME_SIZE], int count)
 {
@@ -217,14 +198,9 @@ static int legacy_ports(char ports[][NAME_SIZE], int count)
     return count;
 }
 
-/* The running spooler's port list. When the spooler has started again since it was last written,
- * it is loaded as the spooler loads it at start: the machine-wide list, then RedMon's ports. */
-static int running_ports(char ports[][NAME_SIZE])
+/* Appends the names of RedMon's port subkeys, as they stand on disk, to ports. */
+static int monitor_ports(char ports[][NAME_SIZE], int count)
 {
-    int count = read_lines("Spooler.ports", ports);
-    if (count >= 0) { return count; }
-
-    count = legacy_ports(ports, 0);
     char path[NAME_SIZE];
     registry_path(path, MonitorKey, "ports");
     DIR *dir = opendir(path);
@@ -237,6 +213,17 @@ static int running_ports(char ports[][NAME_SIZE])
         }
     }
     if (dir) { closedir(dir); }
+    return count;
+}
+
+/* The running spooler's port list. When the spooler has started again since it was last written,
+ * it is loaded as the spooler loads it at start: the machine-wide list, then RedMon's ports. */
+static int running_ports(char ports[][NAME_SIZE])
+{
+    int count = read_lines("Spooler.ports", ports);
+    if (count >= 0) { return count; }
+
+    count = monitor_ports(ports, legacy_ports(ports, 0));
     write_lines("Spooler.ports", ports, count);
     return count;
 }
@@ -248,6 +235,15 @@ static int find_port(char ports[][NAME_SIZE], int count, const char *portName)
         if (strcasecmp(ports[i], portName) == 0) { return i; }
     }
     return -1;
+}
+
+/* RedMon's port subkey whose name matches portName ignoring case, copied to found (may be NULL). */
+static int monitor_port(const char *portName, char *found)
+{
+    static char names[MAX_ENTRIES][NAME_SIZE];
+    int index = find_port(names, monitor_ports(names, 0), portName);
+    if (index >= 0 && found) { strcpy(found, names[index]); }
+    return index >= 0;
 }
 
 static int remove_entry(const char *path, const struct stat *info, int flag, struct FTW *ftw)

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
-using System.Reflection;
 using Xunit;
 
 namespace TelroFen.PortSetup.Tests
@@ -22,8 +20,7 @@ namespace TelroFen.PortSetup.Tests
 
         internal StubMachine()
         {
-            string template = typeof(StubMachine).Assembly
-                .GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == "StubMachine").Value;
+            string template = VeltaZoProcess.BuildPath("StubMachine");
             foreach (string file in Directory.GetFiles(template, "*", SearchOption.AllDirectories))
             {
                 string copy = Path.Combine(Root, Path.GetRelativePath(template, file));

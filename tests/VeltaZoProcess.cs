@@ -18,8 +18,14 @@ namespace TelroFen.PortSetup.Tests
         internal int ProcessId;
         internal string Output;
 
-        internal static readonly string ExePath = typeof(VeltaZoProcess).Assembly
-            .GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == "VeltaZoExe").Value;
+        internal static readonly string ExePath = BuildPath("VeltaZoExe");
+
+        /// <summary>A path that the test project's build recorded, such as the built VeltaZo.exe.</summary>
+        internal static string BuildPath(string key)
+        {
+            return typeof(VeltaZoProcess).Assembly
+                .GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == key).Value;
+        }
 
         internal static VeltaZoProcess Run(IDictionary<string, string> environment, params string[] args)
         {
