@@ -126,9 +126,10 @@ namespace TelroFen.PortSetup
             List<PrinterInfo> matches = new List<PrinterInfo>();
             foreach (PrinterInfo printer in GetLocalPrinters(out reliable))
             {
-                // A null name is skipped rather than throwing. The prefix match is
-                // case-insensitive, so "P" also catches "p (Kopie 1)".
-                if (printer.Name != null && printer.Name.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
+                // A null name is skipped rather than throwing. The match is case-insensitive and
+                // takes the name itself or a copy of it, so "P" also catches "p (Kopie 1)" but not "P2".
+                if (printer.Name != null && (string.Equals(printer.Name, prefix, StringComparison.OrdinalIgnoreCase)
+                    || printer.Name.StartsWith(prefix + " (", StringComparison.OrdinalIgnoreCase)))
                 {
                     matches.Add(printer);
                 }
@@ -158,8 +159,8 @@ namespace TelroFen.PortSetup
         internal static int CheckTargetState(string printerName, string portName, string driverName)
         {
             bool reliable;
-            // Prefix matching is deliberate, so copies whose names extend the target name are
-            // counted alongside the original.
+            // Copies, whose names extend the target name by " (Kopie 1)" and above, are counted
+            // alongside the original.
             List<PrinterInfo> exact = FindByPrefix(printerName, out reliable);
 
             if (!reliable)
@@ -176,7 +177,7 @@ namespace TelroFen.PortSetup
             // to 20 above.
             if (exact.Count == 0)
             {
-                Log.Write("No printer starting with \"{0}\" exists yet.", printerName);
+                Log.Write("No printer named \"{0}\" or a copy of it exists yet.", printerName);
                 return ExitCodes.PrinterNotTargetState;
             }
 
@@ -186,7 +187,7 @@ namespace TelroFen.PortSetup
             {
                 // (Kopie 1) and above count too, so duplicates are visible
                 // and never ignored.
-                Log.Write("{0} printers start with \"{1}\" (duplicates such as \"(Kopie 1)\" must be cleaned up).",
+                Log.Write("{0} printers are named \"{1}\" or a copy of it (duplicates such as \"(Kopie 1)\" must be cleaned up).",
                           exact.Count, printerName);
                 return ExitCodes.PrinterNotTargetState;
             }

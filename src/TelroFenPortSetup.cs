@@ -108,8 +108,10 @@ namespace TelroFen.PortSetup
         internal static bool RemoveLegacyPortValue(string portName)
         {
             string storedName;
-            // Nothing is written when the list cannot be read or holds no matching value.
-            if (!FindLegacyPortValue(portName, out storedName) || storedName == null) return false;
+            // Nothing is written when the list cannot be read or holds no matching value; a value
+            // that is already absent is gone, so that counts as success.
+            if (!FindLegacyPortValue(portName, out storedName)) return false;
+            if (storedName == null) return true;
 
             try
             {

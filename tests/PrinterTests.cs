@@ -14,6 +14,10 @@ namespace TelroFen.PortSetup.Tests
             using (StubMachine machine = new StubMachine())
             {
                 Assert.Equal(0, machine.Run("check-printer", Printer, "LPT1:", Driver).ExitCode);
+
+                // A printer whose name only begins with the target name is not a copy of it.
+                machine.Append("printers", Printer + " Annex\tCOM1:\t" + Driver);
+                Assert.Equal(0, machine.Run("check-printer", Printer, "LPT1:", Driver).ExitCode);
             }
         }
 
