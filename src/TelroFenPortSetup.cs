@@ -286,7 +286,7 @@ namespace TelroFen.PortSetup
             {
                 Log.Write("Final state check: the spooler was restarted and every dependent is running again.");
             }
-            return endState ? ExitCodes.Success : ExitCodes.Failure;
+            return endState ? ExitCodes.Verified : ExitCodes.HardFailure;
         }
 
         // Starts the dependents again in an iterative fixpoint. A failed start is
@@ -567,15 +567,9 @@ namespace TelroFen.PortSetup
     // Exit codes returned to the caller.
     internal static class ExitCodes
     {
-        internal const int Success = 0;
-        internal const int NotInTargetState = 1;
-        internal const int Recoverable = 10;
-        internal const int Failure = 20;
-
-        // The names that Program, PortManager and PrinterInspector read for the same four values.
-        internal const int Verified = Success;
-        internal const int PrinterNotTargetState = NotInTargetState;
-        internal const int RecoverableFailure = Recoverable;
-        internal const int HardFailure = Failure;
+        internal const int Verified = 0;
+        internal const int PrinterNotTargetState = 1;
+        internal const int RecoverableFailure = 10;
+        internal const int HardFailure = 20;
     }
 }
