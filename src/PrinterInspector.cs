@@ -121,15 +121,15 @@ namespace TelroFen.PortSetup
             return null;
         }
 
-        internal static List<PrinterInfo> FindByPrefix(string prefix, out bool reliable)
+        internal static List<PrinterInfo> FindWithCopies(string printerName, out bool reliable)
         {
             List<PrinterInfo> matches = new List<PrinterInfo>();
             foreach (PrinterInfo printer in GetLocalPrinters(out reliable))
             {
                 // A null name is skipped rather than throwing. The match is case-insensitive and
                 // takes the name itself or a copy of it, so "P" also catches "p (Kopie 1)" but not "P2".
-                if (printer.Name != null && (string.Equals(printer.Name, prefix, StringComparison.OrdinalIgnoreCase)
-                    || printer.Name.StartsWith(prefix + " (", StringComparison.OrdinalIgnoreCase)))
+                if (printer.Name != null && (string.Equals(printer.Name, printerName, StringComparison.OrdinalIgnoreCase)
+                    || printer.Name.StartsWith(printerName + " (", StringComparison.OrdinalIgnoreCase)))
                 {
                     matches.Add(printer);
                 }
@@ -161,7 +161,7 @@ namespace TelroFen.PortSetup
             bool reliable;
             // Copies, whose names extend the target name by " (Kopie 1)" and above, are counted
             // alongside the original.
-            List<PrinterInfo> exact = FindByPrefix(printerName, out reliable);
+            List<PrinterInfo> matches = FindWithCopies(printerName, out reliable);
 
             if (!reliable)
             {
@@ -175,7 +175,7 @@ namespace TelroFen.PortSetup
 
             // Exit 1 is only returned on a reliable read. An unreadable state was already mapped
             // to 20 above.
-            if (exact.Count == 0)
+            if (matches.Count == 0)
             {
                 Log.Write("No printer named \"{0}\" or a copy of it exists yet.", printerName);
                 return ExitCodes.PrinterNotTargetState;
@@ -183,16 +183,16 @@ namespace TelroFen.PortSetup
 
             // Two or more matches, for example the printer plus its "(Kopie 1)" copy, are never in
             // the target state, even when one of them is correct.
-            if (exact.Count > 1)
+            if (matches.Count > 1)
             {
                 // (Kopie 1) and above count too, so duplicates are visible
                 // and never ignored.
                 Log.Write("{0} printers are named \"{1}\" or a copy of it (duplicates such as \"(Kopie 1)\" must be cleaned up).",
-                          exact.Count, printerName);
+                          matches.Count, printerName);
                 return ExitCodes.PrinterNotTargetState;
             }
 
-            PrinterInfo printer = exact[0];
+            PrinterInfo printer = matches[0];
             Log.Write("Found printer {0}.", printer);
 
             // A single match must equal the name exactly and case-sensitively. A lone copy whose
