@@ -713,7 +713,7 @@ namespace TelroFen.PortSetup
             // Verification decides success, never the status code alone. The
             // spooler can leave the entry visible for a moment after a
             // successful DeletePort, so allow a few seconds.
-            for (int attempt = 1; attempt <= 3; attempt++)
+            for (int attempt = 1; attempt <= EnumAttempts; attempt++)
             {
                 // Reuses presenceBefore, so after the loop it holds the last polled state, which
                 // the final failure message reports.
@@ -723,7 +723,7 @@ namespace TelroFen.PortSetup
                     Log.Write("Port \"{0}\" is no longer exposed by the spooler.", portName);
                     return ExitCodes.Verified;
                 }
-                if (attempt < 3) { Thread.Sleep(TimeSpan.FromSeconds(2)); }
+                if (attempt < EnumAttempts) { Thread.Sleep(EnumRetryDelay); }
             }
 
             Log.Write("Hard failure: port \"{0}\" is {1} after DeletePort. The registry key is left in place on purpose.",
