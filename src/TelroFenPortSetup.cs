@@ -551,13 +551,13 @@ namespace TelroFen.PortSetup
         }
     }
 
-    // Classification of the "is my port still visible" registry question.
+    // Whether the spooler's port list shows a port.
     internal enum PortPresence
     {
-        // The key exists where the port list lives and names this port.
+        // The port list could be read and names this port.
         Visible,
 
-        // The key is absent and the port list could be read.
+        // The port list could be read and does not name this port.
         Absent,
 
         // The port list could not be read.
